@@ -4,6 +4,7 @@ using System.Security.Permissions;
 using Newtonsoft.Json;
 using ManagedCommon.Utils.Tracing;
 using ManagedCommon;
+using QBNativeBridge.Interfaces;
 
 namespace QBNativeBridge.DataAccess
 {
@@ -70,7 +71,7 @@ namespace QBNativeBridge.DataAccess
     }
 
     [ComVisible(true), PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
-    public class CompanyFileInfoReader
+    public class CompanyFileInfoReader : ICompanyFileInfoReader
     {
         /// <summary>
         /// Returned whenever a native call reports false or throws, so callers always receive

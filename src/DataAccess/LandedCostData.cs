@@ -280,9 +280,7 @@ namespace QBNativeBridge.DataAccess
             }
             catch (Exception ex)
             {
-                // The logged text names a different method, so search the log for this message
-                // when tracing save failures.
-                string errMsg = "LandedCostData::releaseLockAndRemoveFromCache some problem occured :" + ex.Message;
+                string errMsg = "LandedCostData::saveAccountToPrefAsPreferredLandedCost some problem occured :" + ex.Message;
                 TraceMessage.Error(errMsg);
                 return false;
             }
