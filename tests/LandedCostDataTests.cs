@@ -69,6 +69,8 @@ namespace QBNativeBridge.Tests
             Assert.Equal("ALREADY_LOCKED", landedCost.acquireLandedCostLock("302"));
             landedCost.releaseMultipleLockAndRemoveFromCache("[301,302]");
             Assert.Equal("LOCKED", landedCost.acquireLandedCostLock("302"));
+            Assert.Equal(0, landedCost.acquireLandedCostLockMultiple("[301,302]"));
+            Assert.Equal("LOCKED", landedCost.acquireLandedCostLock("301"));
 
             Assert.Equal("EXCEPTION", landedCost.acquireLandedCostLock("abc"));
             Assert.Equal(0, landedCost.acquireLandedCostLockMultiple("{\"301\":1}"));

@@ -564,12 +564,19 @@ namespace QBNativeBridge.DataAccess
 
                 for (int i = 0; i < billRecNums.Length; i++)
                 {
-                    // Individual lock results are ignored, and a throw part way leaves the earlier
-                    // locks held while 0 is returned.
-                    FEATURESBRIDGE.AcquireLandedCostLock(billRecNums[i]);
+                    // A bill that is not granted releases the locks taken before it and returns 0;
+                    // a throw part way leaves the earlier locks held while 0 is returned.
+                    if (FEATURESBRIDGE.AcquireLandedCostLock(billRecNums[i]) != "LOCKED")
+                    {
+                        for (int j = 0; j < i; j++)
+                        {
+                            releaseLockAndRemoveFromCache(billRecNums[j]);
+                        }
+                        return 0;
+                    }
                 }
 
-                // 1 means every native call returned, not that each lock was granted.
+                // 1 means every lock was granted.
                 return 1;
             }
             catch (Exception ex)
