@@ -485,12 +485,12 @@ void GetWindowSize(int *inSize, int *outSize, int bHeight)
     *outSize = company.hasWindow && window < *inSize ? window : *inSize;
 }
 
-int GetFactsForFundingSupport(uint16_t **retCustomerId)
+int GetFactsForFundingSupport(uint16_t **retFacts)
 {
     load();
     if (company.facts == NULL)
         return 0;
-    *retCustomerId = to_bstr(company.facts);
+    *retFacts = to_bstr(company.facts);
     return 1;
 }
 

@@ -79,7 +79,7 @@ namespace QBNativeBridge.DataAccess
         /// </summary>
         private static string DefaultErrorResponse = "{\"status\":\"0\",\"message\":\"Failed\"}";
         [DllImport("FeaturesBridge.DLL")]
-        public static extern bool GetFactsForFundingSupport([MarshalAs(UnmanagedType.BStr)]ref string retCustomerId);
+        public static extern bool GetFactsForFundingSupport([MarshalAs(UnmanagedType.BStr)]ref string retFacts);
 
         /// <summary>
         /// The native function returns a one-byte bool, hence the I1 marshalling; without it the
