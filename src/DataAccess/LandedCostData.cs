@@ -143,7 +143,7 @@ namespace QBNativeBridge.DataAccess
 
         string getVendorListAsJson();
 
-        string getLineItemsInBillAsJSON(int billRecNum, int targetType = 2);
+        string getLineItemsInBillAsJSON(int billRecNum, int targetType = (int)LandedCostTargetTypes.Only_Inventory_Targets);
 
         bool saveAccountToPrefAsPreferredLandedCost(UInt64 acntID);
 
@@ -185,7 +185,7 @@ namespace QBNativeBridge.DataAccess
         /// Script callers may pass the literal text "NULL" for an absent date; it is turned into a
         /// real null before the native call.
         /// </summary>
-        public string getBillTransactionsAsJson(int targetType = 2, string startDate = null, string endDate = null, int vendorRecnum = -1, int status = -1)
+        public string getBillTransactionsAsJson(int targetType = (int)LandedCostTargetTypes.Only_Inventory_Targets, string startDate = null, string endDate = null, int vendorRecnum = -1, int status = -1)
         {
             try
             {
@@ -247,7 +247,7 @@ namespace QBNativeBridge.DataAccess
             return strVendorsJson;
         }
 
-        public string getLineItemsInBillAsJSON(int billRecNum, int targetType = 2)
+        public string getLineItemsInBillAsJSON(int billRecNum, int targetType = (int)LandedCostTargetTypes.Only_Inventory_Targets)
         {
             string strLineItemsJson = "";
             try
